@@ -10,6 +10,15 @@ namespace Agilent.B1500.Library.Migration
 	{
 		public static bool				UseBuiltinFiles = false;
 
+		/// <summary>
+		/// Property bits that the library sets on a descriptor beside the module's own properties.
+		/// </summary>
+		public class PropertyBits
+		{
+			/// <summary>A module that the library keeps for itself, which is not migrated.</summary>
+			public const ModuleProperties InternalModule = (ModuleProperties)0x10000;
+		}
+
 		private int						moduleType = 0;
 		private int						categoryType = 0; //ModuleCategory
 		private string					filePath = string.Empty; //"ScopyA2.dll"

@@ -79,7 +79,7 @@ namespace Agilent.B1500.Library.Migration
 		/// </remarks>
 		public static RootDirectory StartInstance ()
 		{
-			return RootDirectory.StartInstance (null);
+			return StartInstance (null);
 		}
 
 		/// <summary>
@@ -95,7 +95,7 @@ namespace Agilent.B1500.Library.Migration
 			RootDirectory rootDirectory = null;
 
 			if (fullName == null || fullName.Length == 0)
-				fullName = RootDirectory.getDefaultRootFile ();
+				fullName = getDefaultRootFile ();
 
 			if (File.Exists (fullName)) {
 				XmlSerializer serializer = new XmlSerializer (typeof (RootDirectory));
@@ -115,7 +115,7 @@ namespace Agilent.B1500.Library.Migration
 		{
 			string binPath = Path.GetDirectoryName (System.AppDomain.CurrentDomain.BaseDirectory + Path.DirectorySeparatorChar);
 			string parentPath = Path.GetDirectoryName (binPath);
-			return Path.Combine (parentPath, RootDirectory.rootFileName);
+			return Path.Combine (parentPath, rootFileName);
 		}
 		#endregion
 
@@ -137,7 +137,7 @@ namespace Agilent.B1500.Library.Migration
 
 			string fullName = null;
 			if (this.fileName == null && this.isValidInstance ())
-					this.fileName = RootDirectory.rootFileName;
+					this.fileName = rootFileName;
 
 			if (this.FullPath != null && this.fileName != null)
 					fullName = Path.Combine (this.FullPath, this.fileName);
@@ -218,12 +218,12 @@ namespace Agilent.B1500.Library.Migration
 
 		private string createBakFileFullName (string fullName)
 		{
-			return Path.ChangeExtension (fullName, RootDirectory.backupFileExtension);
+			return Path.ChangeExtension (fullName, backupFileExtension);
 		}
 
 		private string createTmpFileFullName (string fullName)
 		{
-			return Path.ChangeExtension (fullName, RootDirectory.tempFileExtension);
+			return Path.ChangeExtension (fullName, tempFileExtension);
 		}
 
 		private void saveDirectoryImage (ServiceInterface.IFunctionModule module, string imageFile)
@@ -255,7 +255,7 @@ namespace Agilent.B1500.Library.Migration
 					fileHandle = ((FileStream)binaryStream).SafeFileHandle.DangerousGetHandle ();
 					binaryStream.Write (imageData, 0, imageData.Length);
 					binaryStream.Flush ();
-					RootDirectory.FlushFileBuffers (fileHandle);
+					FlushFileBuffers (fileHandle);
 				}
 			}
 			catch {
@@ -263,7 +263,7 @@ namespace Agilent.B1500.Library.Migration
 					binaryStream.Close ();
 				}
 				catch (IOException) {
-					RootDirectory.CloseHandle (fileHandle);
+					CloseHandle (fileHandle);
 				}
 
 				File.Delete (imageFile);
@@ -316,7 +316,7 @@ namespace Agilent.B1500.Library.Migration
 
 		private ModuleDirectory createProfilesetDirectory ()
 		{
-			return this.createDirectory (new ProfilesetDirectory (), RootDirectory.profilesetPath);
+			return this.createDirectory (new ProfilesetDirectory (), profilesetPath);
 		}
 
 		private ModuleDirectory createDirectory (ModuleDirectory directory, string directoryPath)

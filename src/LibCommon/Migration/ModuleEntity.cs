@@ -1353,10 +1353,12 @@ namespace Agilent.B1500.Library.Migration
 
         private void addDirectoryStateEventHandler()
         {
+            moduleDirectory.DirectoryStateEvent += new DirectoryStateEventHandler(OnDirectoryState);
         }
 
         private void removeDirectoryStateEventHandler()
         {
+            moduleDirectory.DirectoryStateEvent -= new DirectoryStateEventHandler(OnDirectoryState);
         }
 
         private void OnDirectoryState(object sender, DirectoryStateEventArgs e)

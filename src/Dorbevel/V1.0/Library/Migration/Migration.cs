@@ -448,7 +448,7 @@ namespace Agilent.B1500.Library.Migration
 
 		private string createModuleFilePath(string filePath, string fileName, int moduleType, int categoryType) 
 		{
-			return string.Format("${0:x8}${1:x8}\\{2}", moduleType, categoryType, Path.Combine(filePath, fileName));
+			return Path.Combine(string.Format("${0:x8}${1:x8}", moduleType, categoryType), filePath, fileName);
 		}
 		private void cleanupProfileStor(int profileType) 
 		{
@@ -486,7 +486,7 @@ namespace Agilent.B1500.Library.Migration
 
 		private string createProfilePath(int profileType, Guid profileId) 
 		{
-			return string.Format("{0}\\{1:B}" , createTypePath(profileType) , profileId);
+			return Path.Combine(createTypePath(profileType) , profileId.ToString("B"));
 		}
 		private string createProfileFullPath(int profileType, Guid profileId) 
 		{
@@ -792,7 +792,7 @@ namespace Agilent.B1500.Library.Migration
 				{
 		
 					
-					ModuleDescriptor[] modules = directory.ModuleControl.GetModules();
+					ModuleDirectory.ModuleDescriptorCollection modules = directory.ModuleControl.GetModules();
 					foreach (ModuleDescriptor module in modules)
 					{
 						if ((module.Properties & ModuleDescriptor.PropertyBits.InternalModule) == 0) 
@@ -818,7 +818,7 @@ namespace Agilent.B1500.Library.Migration
 
 				if (directory != null) 
 				{
-					ModuleDescriptor[] modules = directory.ModuleControl.GetModulesForCategory(category);
+					ModuleDirectory.ModuleDescriptorCollection modules = directory.ModuleControl.GetModulesForCategory(category);
 					
 					foreach (ModuleDescriptor module in modules) 
 					{

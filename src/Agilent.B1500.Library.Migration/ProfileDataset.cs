@@ -1,0 +1,72 @@
+using System.Data;
+
+namespace Agilent.B1500.Library.Migration
+{
+	/// <summary>
+	/// The profiles of a profileset directory; serialized inside its file.
+	/// </summary>
+	public class ProfileDataset : DataSet
+	{
+		public ProfileDataset()
+		{
+			this.DataSetName = "ProfileDataset";
+			this.Tables.Add(new DescriptorsDataTable());
+		}
+
+		public DescriptorsDataTable Descriptors
+		{
+			get { return (DescriptorsDataTable)this.Tables["Descriptors"]; }
+		}
+
+		public class DescriptorsDataTable : DescriptorTable<Descriptor>
+		{
+			public DescriptorsDataTable()
+				: base("Descriptors")
+			{
+				this.PrimaryKey = new DataColumn[] { this.Columns.Add("ModuleId", typeof(string)) };
+				this.Columns.Add("ProfileType", typeof(int));
+				this.Columns.Add("CategoryType", typeof(int));
+				this.Columns.Add("Properties", typeof(int));
+				this.Columns.Add("Name", typeof(string));
+			}
+		}
+
+		public class Descriptor : DataRow
+		{
+			public Descriptor(DataRowBuilder builder)
+				: base(builder)
+			{
+			}
+
+			public string ModuleId
+			{
+				get { return (string)this["ModuleId"]; }
+				set { this["ModuleId"] = value; }
+			}
+
+			public int ProfileType
+			{
+				get { return (int)this["ProfileType"]; }
+				set { this["ProfileType"] = value; }
+			}
+
+			public int CategoryType
+			{
+				get { return (int)this["CategoryType"]; }
+				set { this["CategoryType"] = value; }
+			}
+
+			public int Properties
+			{
+				get { return (int)this["Properties"]; }
+				set { this["Properties"] = value; }
+			}
+
+			public string Name
+			{
+				get { return (string)this["Name"]; }
+				set { this["Name"] = value; }
+			}
+		}
+	}
+}
