@@ -5,18 +5,12 @@ namespace Agilent.B1500.Library.Migration
 	/// <summary>
 	/// The modules of a directory and their dependencies; serialized inside the directory's file.
 	/// </summary>
-	public class ModuleDataset : DataSet
+	public class ModuleDataset : DescriptorDataset<ModuleDataset.DescriptorsDataTable>
 	{
 		public ModuleDataset()
+			: base("ModuleDataset")
 		{
-			this.DataSetName = "ModuleDataset";
-			this.Tables.Add(new DescriptorsDataTable());
 			this.Tables.Add(new DependenciesDataTable());
-		}
-
-		public DescriptorsDataTable Descriptors
-		{
-			get { return (DescriptorsDataTable)this.Tables["Descriptors"]; }
 		}
 
 		public DependenciesDataTable Dependencies
@@ -61,17 +55,11 @@ namespace Agilent.B1500.Library.Migration
 			}
 		}
 
-		public class Descriptor : DataRow
+		public class Descriptor : DescriptorRow
 		{
 			public Descriptor(DataRowBuilder builder)
 				: base(builder)
 			{
-			}
-
-			public string ModuleId
-			{
-				get { return (string)this["ModuleId"]; }
-				set { this["ModuleId"] = value; }
 			}
 
 			public string RelationId
@@ -90,12 +78,6 @@ namespace Agilent.B1500.Library.Migration
 			{
 				get { return (int)this["ModuleType"]; }
 				set { this["ModuleType"] = value; }
-			}
-
-			public int CategoryType
-			{
-				get { return (int)this["CategoryType"]; }
-				set { this["CategoryType"] = value; }
 			}
 
 			public int Properties

@@ -5,17 +5,11 @@ namespace Agilent.B1500.Library.Migration
 	/// <summary>
 	/// The profiles of a profileset directory; serialized inside its file.
 	/// </summary>
-	public class ProfileDataset : DataSet
+	public class ProfileDataset : DescriptorDataset<ProfileDataset.DescriptorsDataTable>
 	{
 		public ProfileDataset()
+			: base("ProfileDataset")
 		{
-			this.DataSetName = "ProfileDataset";
-			this.Tables.Add(new DescriptorsDataTable());
-		}
-
-		public DescriptorsDataTable Descriptors
-		{
-			get { return (DescriptorsDataTable)this.Tables["Descriptors"]; }
 		}
 
 		public class DescriptorsDataTable : DescriptorTable<Descriptor>
@@ -31,29 +25,17 @@ namespace Agilent.B1500.Library.Migration
 			}
 		}
 
-		public class Descriptor : DataRow
+		public class Descriptor : DescriptorRow
 		{
 			public Descriptor(DataRowBuilder builder)
 				: base(builder)
 			{
 			}
 
-			public string ModuleId
-			{
-				get { return (string)this["ModuleId"]; }
-				set { this["ModuleId"] = value; }
-			}
-
 			public int ProfileType
 			{
 				get { return (int)this["ProfileType"]; }
 				set { this["ProfileType"] = value; }
-			}
-
-			public int CategoryType
-			{
-				get { return (int)this["CategoryType"]; }
-				set { this["CategoryType"] = value; }
 			}
 
 			public int Properties

@@ -68,7 +68,8 @@ namespace EasyExpertA01
 					workspace.Information = new WorkspaceInfo();
 					workspace.Information.ModuleId = profileId;
 					workspace.Information.Name = UserNames[i];
-					save(entity, workspace, null);
+					entity.Save(workspace);
+					entity.Release();
 				}
 
 				root.Save();
@@ -90,7 +91,9 @@ namespace EasyExpertA01
 				ModuleEntity entity = createEntity(profile, new SampleModule.SampleData(), profileCategory, typeof(SampleModule));
 				SampleModule module = (SampleModule)entity.CreateInstance();
 				module.Text = text + " " + i;
-				moduleIds[i] = save(entity, module, dependencies);
+				module.Save(dependencies);
+				entity.Release();
+				moduleIds[i] = module.ModuleId;
 				dependencies = new GuidCollection();
 				dependencies.Add(moduleIds[i]);
 			}
@@ -104,13 +107,6 @@ namespace EasyExpertA01
 			ModuleDescriptor descriptor = new ModuleDescriptor(Guid.Empty, dataCategory.ModuleType, dataCategory.CategoryType,
 				String.Empty, String.Empty, moduleType.GUID, Guid.Empty, ModuleProperties.NormalModule);
 			return new ModuleEntity(descriptor, directory, new CodeModule(), dataCategory, profileCategory, moduleType);
-		}
-
-		private static Guid save(ModuleEntity entity, IFunctionModule module, GuidCollection dependencies)
-		{
-			entity.Save(module, dependencies);
-			entity.Release();
-			return entity.ModuleId;
 		}
 	}
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
+using Agilent.B1500.Library;
 using Agilent.B1500.Library.Migration;
 using Agilent.B1500.Library.ServiceInterface;
 
@@ -28,6 +29,15 @@ namespace EasyExpertA01
 		public IModuleEntity ModuleEntity
 		{
 			set { moduleEntity = value; }
+		}
+
+		/// <summary>
+		/// Saves the module through the entity that created it.
+		/// </summary>
+		/// <param name="dependencies">The modules that it depends on, or null.</param>
+		public void Save(GuidCollection dependencies)
+		{
+			moduleEntity.Save(this, dependencies);
 		}
 
 		/// <summary>
