@@ -16,14 +16,14 @@ namespace Agilent.B1500.Library
 		{
 			foreach (Guid dependonId in dependonIds)
 			{
-				insert(moduleId, dependonId);
+				Insert(moduleId, dependonId);
 			}
 			Flush();
 		}
 
 		public void Remove(Guid moduleId)
 		{
-			removeKey(moduleId);
+			RemoveKey(moduleId);
 			Flush();
 		}
 
@@ -36,7 +36,7 @@ namespace Agilent.B1500.Library
 		/// <returns>true if a module depends on the module; otherwise, false.</returns>
 		public bool IsDepended(Guid moduleId)
 		{
-			return containsId(moduleId);
+			return ContainsId(moduleId);
 		}
 	}
 }

@@ -18,7 +18,7 @@ namespace Agilent.B1500.Library
 
 		public void Add(Guid key, Guid id)
 		{
-			insert(key, id);
+			Insert(key, id);
 			Flush();
 		}
 
@@ -43,7 +43,7 @@ namespace Agilent.B1500.Library
 			return ids != null ? (Guid[])ids.ToArray(typeof(Guid)) : new Guid[0];
 		}
 
-		protected void insert(Guid key, Guid id)
+		protected void Insert(Guid key, Guid id)
 		{
 			ArrayList ids = (ArrayList)keys[key];
 			if (ids == null)
@@ -57,12 +57,12 @@ namespace Agilent.B1500.Library
 			}
 		}
 
-		protected void removeKey(Guid key)
+		protected void RemoveKey(Guid key)
 		{
 			keys.Remove(key);
 		}
 
-		protected bool containsId(Guid id)
+		protected bool ContainsId(Guid id)
 		{
 			foreach (ArrayList ids in keys.Values)
 			{
@@ -80,7 +80,7 @@ namespace Agilent.B1500.Library
 			int count = reader.ReadInt32();
 			for (int i = 0; i < count; i++)
 			{
-				insert(key, new Guid(reader.ReadBytes(16)));
+				Insert(key, new Guid(reader.ReadBytes(16)));
 			}
 		}
 
