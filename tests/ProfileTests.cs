@@ -68,17 +68,22 @@ public class ProfileTests
 	}
 
 	[Fact]
-	public void RemoveDeletesTheModuleAndItsFile()
+	public void RemoveDeletesTheModuleAndItsFileWithTheUsedModulesNoOtherNeeds()
 	{
 		using (TempFolder folder = new TempFolder())
 		using (Profile profile = new Profile(Path.Combine(folder.Path, "profile"), Profile.Access.ReadWrite))
 		{
-			Guid moduleId = save(profile, ModuleProperties.NormalModule);
+			Guid used = save(profile, ModuleProperties.Used);
+			Guid moduleId = save(profile, ModuleProperties.NormalModule, used);
 			string file = Path.Combine(profile.BasePath, profile.Query(moduleId).FilePath);
+
+			profile.Remove(used);
+			Assert.NotNull(profile.Query(used));
 
 			profile.Remove(moduleId);
 
 			Assert.Null(profile.Query(moduleId));
+			Assert.Null(profile.Query(used));
 			Assert.False(File.Exists(file));
 			Assert.Null(profile.QueryByRelationId(relation));
 		}

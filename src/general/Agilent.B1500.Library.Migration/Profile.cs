@@ -530,7 +530,7 @@ namespace Agilent.B1500.Library.Migration
 			// 削除を無視しない場合削除
 			if(!ignoreRemoval)
 			{
-				removeEntity(moduleId);
+				remove(moduleId);
 			}
 		}
 
