@@ -115,16 +115,16 @@ namespace Agilent.B1500.Library.Migration
 						// Clean up new directory for profiles.
 						if (checkProfilePresence(privateProfile.ProfileType, privateProfile.ModuleId) == false) 
 						{
-							cleanupProfileStor(privateProfile.ProfileType);
+							cleanupProfileStore(privateProfile.ProfileType);
 						}
 						
-						WorkspaceInfo windoInfo = null;
+						WorkspaceInfo workspaceInfo = null;
 						foreach (ProfileDescriptor workspaceProfile in privateProfiles) 
 						{
-							windoInfo = workspace.GetInfo(workspaceProfile.ModuleId);
-							if (windoInfo != null) 
+							workspaceInfo = workspace.GetInfo(workspaceProfile.ModuleId);
+							if (workspaceInfo != null) 
 							{
-								Console.Write("Migrating User data '{0}'...", windoInfo.Name);
+								Console.Write("Migrating User data '{0}'...", workspaceInfo.Name);
 
 								try 
 								{
@@ -183,12 +183,12 @@ namespace Agilent.B1500.Library.Migration
 			ProfileDescriptor machineProfile = loadMachineProfile();
 			try 
 			{
-				// Init Worlspace Info
+				// Init Workspace Info
 				initWorkspaceReminder();
 
 				if (checkProfilePresence(machineProfile.ProfileType, machineProfile.ModuleId) == false)
 				{
-					cleanupProfileStor(machineProfile.ProfileType);
+					cleanupProfileStore(machineProfile.ProfileType);
 				}
 
 				profile = createProfile(machineProfile.ProfileType, machineProfile.ModuleId);
@@ -260,7 +260,7 @@ namespace Agilent.B1500.Library.Migration
 			{
 				if (checkProfilePresence(commonProfile.ProfileType, commonProfile.ModuleId) == false) 
 				{
-					cleanupProfileStor(commonProfile.ProfileType);
+					cleanupProfileStore(commonProfile.ProfileType);
 				}
 
 				profile = createProfile(commonProfile.ProfileType, commonProfile.ModuleId);
@@ -328,8 +328,8 @@ namespace Agilent.B1500.Library.Migration
 		private void removeReserveFile() 
 		{
 			DirectoryFoundation bedrock = foundation;
-			string revspath = Path.ChangeExtension(bedrock.RootDirectory.FullName, "rsv");
-			File.Delete(revspath);
+			string reservePath = Path.ChangeExtension(bedrock.RootDirectory.FullName, "rsv");
+			File.Delete(reservePath);
 		}
 
 		private void registerDirFileRemoval() 
@@ -450,7 +450,7 @@ namespace Agilent.B1500.Library.Migration
 		{
 			return Path.Combine(string.Format("${0:x8}${1:x8}", moduleType, categoryType), filePath, fileName);
 		}
-		private void cleanupProfileStor(int profileType) 
+		private void cleanupProfileStore(int profileType) 
 		{
 
 			string typePath = createTypeFullPath(profileType);
@@ -742,9 +742,9 @@ namespace Agilent.B1500.Library.Migration
 						throw new ProfileLoadException();
 					}
 				} 
-				catch (System.SystemException sex) 
+				catch (System.SystemException ex) 
 				{
-					throw new ProfileLoadException(sex);
+					throw new ProfileLoadException(ex);
 				}
 				
 				return loadedId;
