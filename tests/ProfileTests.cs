@@ -180,7 +180,7 @@ public class ProfileTests
 				interruptRemoval(paths[i], moduleIds[i]);
 			}
 
-			new StaInspector(folder.Path).InspectLibraryCorruption();
+			new LibraryInspector(folder.Path).InspectLibraryCorruption();
 
 			for (int i = 0; i < paths.Length; i++)
 			{
@@ -191,19 +191,19 @@ public class ProfileTests
 			}
 
 			Directory.CreateDirectory(Path.Combine(folder.Path, "lib", "$00000003", "{unreadable}"));
-			Assert.Throws<FileNotFoundException>(() => new StaInspector(folder.Path).InspectLibraryCorruption());
+			Assert.Throws<FileNotFoundException>(() => new LibraryInspector(folder.Path).InspectLibraryCorruption());
 		}
 	}
 
 	[Fact]
-	public void StaInspectorNeedsARootWithALibrary()
+	public void LibraryInspectorNeedsARootWithALibrary()
 	{
 		using (TempFolder folder = new TempFolder())
 		{
-			Assert.Throws<ArgumentNullException>(() => new StaInspector(null));
-			Assert.Throws<ArgumentException>(() => new StaInspector(""));
-			Assert.Throws<ArgumentException>(() => new StaInspector(Path.Combine(folder.Path, "missing")));
-			Assert.Throws<ArgumentException>(() => new StaInspector(folder.Path));
+			Assert.Throws<ArgumentNullException>(() => new LibraryInspector(null));
+			Assert.Throws<ArgumentException>(() => new LibraryInspector(""));
+			Assert.Throws<ArgumentException>(() => new LibraryInspector(Path.Combine(folder.Path, "missing")));
+			Assert.Throws<ArgumentException>(() => new LibraryInspector(folder.Path));
 		}
 	}
 }

@@ -171,7 +171,7 @@ namespace Agilent.B1500.Library.Migration
 		}
 		private static void VerifyMigration(string dirPath) 
 		{
-			StaInspector inspector = new StaInspector(dirPath);
+			LibraryInspector inspector = new LibraryInspector(dirPath);
 			inspector.InspectLibraryCorruption();
 		}
 

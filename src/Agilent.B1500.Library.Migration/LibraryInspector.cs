@@ -5,7 +5,7 @@ namespace Agilent.B1500.Library.Migration
 	/// <summary>
 	/// Specifies a directory system to be validated.
 	/// </summary>
-    public class StaInspector
+    public class LibraryInspector
 	{
 		#region FIELD
 
@@ -20,7 +20,7 @@ namespace Agilent.B1500.Library.Migration
 		/// Creates a directory system under a path.
 		/// </summary>
 		/// <param name="path">A full path</param>
-		public StaInspector (string path)
+		public LibraryInspector (string path)
 		{
 			ThrowForNullOrEmpty (path);
 			this.rootPath = System.IO.Path.GetFullPath (path);
