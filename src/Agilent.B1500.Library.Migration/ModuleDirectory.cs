@@ -716,7 +716,7 @@ namespace Agilent.B1500.Library.Migration
 		private ModuleProperties validateProperty(ModuleProperties property)
 		{
 			ModuleProperties validatedProperty =
-				property & (ModuleProperties)3;
+				property & (ModuleProperties.PermanentModule | ModuleProperties.CompositeModule);
 
 			return validatedProperty;
 		}
