@@ -425,7 +425,7 @@ namespace Agilent.B1500.Library.Migration
 								throw;
 							}
 						}
-						Console.Write("", ((float)(++counter))/((float) count));
+						Console.Write("", ((float)(++counter))/count);
 					}
 				}
 			} 

@@ -74,8 +74,8 @@ namespace Agilent.B1500.Library.Migration
 			moduleId = new Guid(descriptor.ModuleId); 
 			moduleType = descriptor.ModuleType;
 			categoryType = descriptor.CategoryType; 
-			filePath = string.Copy(descriptor.FilePath);
-			fileName = string.Copy(descriptor.FileName);
+			filePath = descriptor.FilePath;
+			fileName = descriptor.FileName;
 			relationId = new Guid(descriptor.RelationId);			
 			originalId = new Guid(descriptor.OriginalId);
 			properties = (ModuleProperties)descriptor.Properties;				

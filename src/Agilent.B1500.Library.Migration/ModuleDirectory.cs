@@ -1389,7 +1389,7 @@ namespace Agilent.B1500.Library.Migration
 			if (this.chainDirectory == null)
 			{
 				this.chainDirectory =
-					(ModuleDirectory)this.CreateMemberDirectory(
+					this.CreateMemberDirectory(
 					new ModuleDirectory.ChainDirectory(), string.Empty);
 				this.chainDirectory.notifyRemoval();
 			}

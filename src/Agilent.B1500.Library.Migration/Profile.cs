@@ -1073,14 +1073,12 @@ namespace Agilent.B1500.Library.Migration
 			{
 				byte[] image = null;
 
-				OperationLog log = this;
-
 				using(MemoryStream stream = new MemoryStream())
 				{
 					using(BinaryWriter writer = new BinaryWriter(stream))
 					{
-						writeIds(writer, log.PrimaryIds);
-						writeIds(writer, log.SecondaryIds);
+						writeIds(writer, PrimaryIds);
+						writeIds(writer, SecondaryIds);
 						writer.Flush();
 
 						image = stream.ToArray();
