@@ -1299,9 +1299,9 @@ namespace Agilent.B1500.Library.Migration
 					directoryPath, string.Empty, directory.GetType().GUID,
 					System.Guid.Empty, ModuleProperties.Composite));
 
-				ModuleEntity parent_entity = new ModuleEntity(moduleDescriptor, this, codeCategory, dataCategory, profileCategory, directory.GetType());
-				parent_entity.ForceSave = true;
-				directory.ModuleEntity = parent_entity;
+				ModuleEntity createdEntity = new ModuleEntity(moduleDescriptor, this, codeCategory, dataCategory, profileCategory, directory.GetType());
+				createdEntity.ForceSave = true;
+				directory.ModuleEntity = createdEntity;
 				directory.FullPath = System.IO.Path.Combine(this.getFullPath(), directoryPath);
 				directory.ParentDirectory = this;
 				directory.SaveLocal();	// 子ディレクトリは作成直後に保存する
