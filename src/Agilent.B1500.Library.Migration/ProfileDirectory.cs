@@ -570,7 +570,7 @@ public class ProfileDirectory : ModuleDirectory
 
     #endregion Own
 
-    #region GenericDirectory
+    #region Collections
 
     // CategoryDescriptorCollection
 
@@ -742,7 +742,7 @@ public class ProfileDirectory : ModuleDirectory
         #endregion Modification
     }
 
-    #endregion GenericDirectory
+    #endregion Collections
 }
 
     #endregion ProfileDirectory
