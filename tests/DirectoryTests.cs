@@ -31,6 +31,11 @@ public class DirectoryTests
 			root.Dispose();
 
 			Assert.Equal(saved, File.ReadAllBytes(Path.Combine(folder.Path, "dir.bak")));
+
+			string blocked = Path.Combine(folder.Path, "blocked");
+			Directory.CreateDirectory(Path.Combine(blocked, "dir"));
+			Assert.ThrowsAny<Exception>(() => new RootDirectory(Path.Combine(blocked, "dir")));
+			Assert.False(File.Exists(Path.Combine(blocked, "dir.tmp")));
 		}
 	}
 
@@ -52,7 +57,11 @@ public class DirectoryTests
 
 			profileset.UnloadProfile(id);
 			Assert.Null(profileset.GetDirectory(id));
+			string genericFile = Path.Combine(lib, id.ToString("B"), genericId.ToString("B"), "dir");
+			File.Move(genericFile, genericFile + ".x");
 			Assert.Equal(id, profileset.LoadProfile(id));
+			Assert.ThrowsAny<IOException>(() => profileset.GetDirectory(id));
+			File.Move(genericFile + ".x", genericFile);
 			Assert.Equal(genericId, profileset.GetDirectory(id).GetDirectories(new SampleModule.SampleData())[0].ModuleId);
 			Assert.Equal(Guid.Empty, profileset.CopyProfile(id));
 

@@ -153,6 +153,11 @@ public class ModuleEntityTests
 			Assert.True(File.Exists(fileOf(target, depended)));
 			Assert.NotNull(target.ModuleControl.GetModule(depended));
 			Assert.Equal(new[] { depended }, toArray(target.DependencyControl.GetDependedModules(entity.ModuleId)));
+
+			ModuleDescriptor lone = generic.ModuleControl.GetModule(tree.SaveNew(generic));
+			File.WriteAllText(Path.Combine(target.FullPath, lone.FilePath, lone.FileName), "stale");
+			Assert.Throws<InvalidOperationException>(() => new ModuleEntity(lone, generic).CopyTo(other.Root));
+			Assert.Null(target.ModuleControl.GetModule(lone.ModuleId));
 		}
 	}
 

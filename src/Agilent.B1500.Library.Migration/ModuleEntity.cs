@@ -777,6 +777,10 @@ namespace Agilent.B1500.Library.Migration
                                 {
                                     srcFile.CopyTo(dstFile.FullName);
                                 }
+                                else
+                                {
+                                    throw new InvalidOperationException();
+                                }
 
                                 ModuleDescriptor descriptor = backupModuleDescriptor.Copy();
                                 GuidCollection dependedModules = moduleDirectory.DependencyControl.GetDependedModules(descriptor.ModuleId);
@@ -838,8 +842,14 @@ namespace Agilent.B1500.Library.Migration
                             else
                             {
                                 ModuleEntity moduleEntity = new ModuleEntity(descriptor, directory);
-                                moduleEntity.CopyTo(directoryTree, true);
-                                moduleEntity.Release();
+                                try
+                                {
+                                    moduleEntity.CopyTo(directoryTree, true);
+                                }
+                                finally
+                                {
+                                    moduleEntity.Release();
+                                }
                             }
                             break;
                         }

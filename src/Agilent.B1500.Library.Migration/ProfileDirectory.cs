@@ -234,14 +234,22 @@ public class ProfileDirectory : ModuleDirectory
         {
             this.loaded = true;
 
-            foreach (CategoryDescriptor cd in this.getCategoryControl().GetCategories())
+            try
             {
-                ModuleDirectory md = base.GetDirectory(cd.ModuleId);
-
-                if (md == null)
+                foreach (CategoryDescriptor cd in this.getCategoryControl().GetCategories())
                 {
-                    this.loadGenericDirectory(cd.ModuleId);
+                    ModuleDirectory md = base.GetDirectory(cd.ModuleId);
+
+                    if (md == null)
+                    {
+                        this.loadGenericDirectory(cd.ModuleId);
+                    }
                 }
+            }
+            catch
+            {
+                this.loaded = false;
+                throw;
             }
         }
     }

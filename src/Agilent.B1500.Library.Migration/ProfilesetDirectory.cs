@@ -218,8 +218,10 @@ namespace Agilent.B1500.Library.Migration
                             descriptor.ModuleId = originalId;
                             this.getProfilesetControl ().AddProfile (descriptor);
                             this.Save ();
+                            moduleId = originalId;
                         }
-                        moduleId = originalId;
+                        else
+                            moduleId = Guid.Empty;
                     }
                     else
                         moduleId = Guid.Empty;

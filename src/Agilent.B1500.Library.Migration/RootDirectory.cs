@@ -202,7 +202,8 @@ namespace Agilent.B1500.Library.Migration
 							}
 							catch {
 								bakFile.Refresh ();
-								bakFile.MoveTo (fullName);
+								if (bakFile.Exists)
+									bakFile.MoveTo (fullName);
 								tmpFile.Delete ();
 								throw;
 							}
