@@ -155,7 +155,7 @@ public class ModuleEntityTests
 			Assert.Equal(new[] { depended }, toArray(target.DependencyControl.GetDependedModules(entity.ModuleId)));
 
 			ModuleDescriptor lone = generic.ModuleControl.GetModule(tree.SaveNew(generic));
-			File.WriteAllText(Path.Combine(target.FullPath, lone.FilePath, lone.FileName), "stale");
+			File.WriteAllText(fileOf(target, lone.ModuleId), "stale");
 			Assert.Throws<InvalidOperationException>(() => new ModuleEntity(lone, generic).CopyTo(other.Root));
 			Assert.Null(target.ModuleControl.GetModule(lone.ModuleId));
 		}
